@@ -25,7 +25,7 @@ public sealed record PaymentRecord
     public bool Imported { get; init; }
     public bool Archived { get; init; }
     public DeviceSnapshot? Snapshot { get; init; }
-    public PosTarget Target { get; init; } = new(false, "", "", false);
+    public PosTarget? Target { get; init; }
     public PosAction[] Actions { get; init; } = [];
     public int ActionsCompleted { get; init; }
     public string Message { get; init; } = "";
@@ -89,44 +89,28 @@ public sealed class PaymentCoordinator
         audit.Write("payment.state", record.LocalId, record.AmountCents, record.State.ToString());
         Changed?.Invoke(record);
     }
-    public async Task StartAsync(long cents, AppSettings settings, PosTarget target, CancellationToken ct = default, float? ocrConfidence = null)
+    public async Task StartAsync(long cents, AppSettings settings, PosTarget? target = null, CancellationToken ct = default, float? ocrConfidence = null)
     {
         await gate.WaitAsync(ct); IsStarting = true; var started = false;
         try
         {
             EnsureRunning();
             if (HasPending) throw new InvalidOperationException("Laufenden Vorgang erst beenden, prüfen oder archivieren.");
-            if (settings.Connection.Password.Length == 0 || settings.Connection.PosPassword.Length == 0)
-                throw new InvalidOperationException("Bitte Server- und POS-Passwort eingeben.");
             if (!settings.Connection.Demo) { EnsureRunning(); if (authorizeStart != null && !authorizeStart()) throw new InvalidOperationException("Keine gültige Lizenz. Nur Demo-Modus verfügbar."); }
-            // Only whole euros are accepted: 1500 passes, 1550 and 0 are rejected.
-            if (cents <= 0 || cents % 100 != 0) throw new InvalidOperationException("Nur ganze Euro-Beträge.");
+            if (cents <= 0) throw new InvalidOperationException("Betrag muss größer als 0 sein.");
             // Demo needs more than 100 cents, so 200 is the smallest demo amount.
             if (settings.Connection.Demo && cents <= 100) throw new InvalidOperationException("Demo: bitte mindestens 2 Euro wählen.");
-            if (target.Recognized && !settings.Exact.Amount.IsCalibrated) target = new(false, "", "", false);
-            if (target.Recognized && target.AreaScanWarning) throw new InvalidOperationException("Betragsfeld nicht sicher gefunden. Zeilenpositionen werden nicht geraten.");
-            // The first value is AckEnd.X, followed by at most MaxAckEntries ack Y positions. For
-            // example, 3 Ys with a maximum of 2 gives 3 values.
-            var ackFields = Enumerable.Repeat(settings.AckEnd.X, 1).Concat(Enumerable.Range(0, Math.Min(PosTarget.MaxAckEntries, target.AckYs.Count)).Select(i => target.AckYs[i])).ToArray();
-            // The calibrated-range check applies only to recognized targets. The protected OCR
-            // band below is checked always, with inclusive bounds.
-            if (target.Recognized && ackFields.Any(v => v < settings.Exact.Amount.Top || v > settings.Exact.Amount.Bottom))
-                throw new InvalidOperationException("Quittungsfelder liegen außerhalb des kalibrierten Bereichs.");
-            if (ackFields.Any(v => v >= settings.Exact.AckRegion.Top && v <= settings.Exact.AckRegion.Bottom))
-                throw new InvalidOperationException("Quittungsfelder liegen im geschützten OCR-Bereich.");
             // Demo runs without OCR count as full confidence. A real run with no reading stays
             // null.
             float? confidence = ocrConfidence ?? (settings.Connection.Demo ? 100f : null);
-            var ackYs = ackFields.ToArray();
             Current = new PaymentRecord {
                 Connection = settings.Connection, AmountCents = cents,
-                Target = target, Actions = PaymentRules.BuildAcknowledgeActions(settings.AckEnd, ackYs, 15,
-                    settings.Connection.Demo, false, confidence),
+                Target = target, Actions = settings.ActionsEnabled && target is not null ? settings.Actions : [],
                 OcrConfidence = confidence, Message = Message(PaymentState.Queued)};
             // started is set only after the journal write succeeds.
             Persist(Current); started=true;
         }
-        finally { IsStarting = false; gate.Release(); if (!started) await PollAsync(ct); }
+        finally { IsStarting = false; gate.Release(); if (started) await PollAsync(ct); }
     }
     public async Task PollAsync(CancellationToken ct = default)
     {
@@ -154,10 +138,10 @@ public sealed class PaymentCoordinator
                 else if (!Current.CancelIntent)
                 {
                     // Create only once.
-                    var snap = await device.StartAsync(Current, ct);
+                    var snap = await device.AskAsync(await device.StartAsync(Current.AmountCents, Current.LocalId, ct), ct);
                     // An error, or status "P", on creation is rejected on the device immediately.
-                    if (snap.WithError || snap.State == "P") await device.KoAsync(snap.OperationId, ct);
-                    Persist(Current with { OperationId = snap.OperationId, Snapshot = snap, State = PaymentRules.Classify(Current, snap), Imported = PaymentRules.DispenseStarted(snap, Current.AmountCents), Message = Message(PaymentState.Queued) });
+                    if (snap.WithError || snap.State == "P") await device.CancelAsync(snap.OperationId, ct);
+                    Persist(Current with { OperationId = snap.OperationId, Snapshot = snap, State = PaymentRules.Classify(Current with { OperationId = snap.OperationId }, snap), Imported = PaymentRules.DispenseStarted(snap, Current.AmountCents), Message = Message(PaymentState.Queued) });
                     return;
                 }
                 else
@@ -175,7 +159,7 @@ public sealed class PaymentCoordinator
             // Imported is sticky. Once dispensing has been seen, it stays true.
             Persist(Current with { Snapshot = device2, State = state, Imported = PaymentRules.DispenseStarted(device2, Current.AmountCents) || Current.Imported, Message = message });
             if (device2.WithError && state is PaymentState.Failed or PaymentState.ActionsUncertain && PaymentRules.PosActionsAllowed(Current.State==PaymentState.Cancelled))
-                try { await device.KoAsync(Current.OperationId!, ct); }
+                try { await device.CancelAsync(Current.OperationId!, ct); }
                 catch (BriraRixException ex)
                 {
                     Persist(Current with { Message = ex.Message + " Nach Wiederanlauf erneut prüfen." + (Current.OperationId == null ? " " : "") });
@@ -197,12 +181,12 @@ public sealed class PaymentCoordinator
             for (var done = Current.ActionsCompleted; done < Current.Actions.Length; done++)
             {
                 var action = Current.Actions[done];
-                if (action.WindowOnly && !await audit.IsTargetWindowActiveAsync(ct)) throw new InvalidOperationException("POS-Fenster nicht im Vordergrund.");
+                if (!action.ScreenCoordinates && !await actions.IsTargetWindowActiveAsync(Current.Target!, ct)) throw new InvalidOperationException("POS-Fenster nicht im Vordergrund.");
                 // Each action is journaled as running before it is sent, so a crash mid-action
                 // leaves a visible trace.
                 var completed = Current with { ActionsCompleted = done };
                 Persist(completed with { State = PaymentState.ActionsRunning, Message = "POS-Aktion wird ausgeführt." });
-                await actions.RunAsync(action, ct);
+                await actions.ExecuteAsync(Current.Target!, action, ct);
                 // A delay's completion is recorded only when the next action starts. A crash right
                 // after a delay repeats it.
                 if (action.Kind == ActionKind.Delay) continue;

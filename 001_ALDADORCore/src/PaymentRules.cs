@@ -70,4 +70,26 @@ public static class PaymentRules
     public static bool CanArchive(PaymentRecord r) =>
         r.State == PaymentState.Failed ||
         (r.Imported && r.State is PaymentState.Cancelled or PaymentState.Completed);
+
+    public static bool PosActionsAllowed(bool cancelled) => !cancelled;
+
+    /// <summary>
+    /// True once the device finished the operation, or while executing has taken the whole amount
+    /// (a refund, with a negative amount, dispenses from the start).
+    /// </summary>
+    public static bool DispenseStarted(DeviceSnapshot s, long amountCents) =>
+        s.State == "F" || (s.State == "E" && (amountCents < 0 || s.TotalIn >= amountCents));
+
+    public static ALDADOR.Core.Confirmation Confirmation(PaymentState state) =>
+        state == PaymentState.Paid ? ALDADOR.Core.Confirmation.Confirmed : ALDADOR.Core.Confirmation.NeedsOperator;
+
+    /// <summary>
+    /// A device refusal (a BriraRixException with a code) and the program's own
+    /// InvalidOperationException are certain; a timeout, an unreachable device, an unreadable
+    /// answer or any other exception leaves the device outcome unknown.
+    /// </summary>
+    public static bool ResultIsAmbiguous(Exception ex) =>
+        ex is BriraRixException { Code: null } || ex is not (BriraRixException or InvalidOperationException);
 }
+
+public enum Confirmation { Confirmed, NeedsOperator }

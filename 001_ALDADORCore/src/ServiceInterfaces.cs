@@ -30,11 +30,13 @@ public interface IPaymentJournal
     /// </summary>
     PaymentRecord? Load();
     void Save(PaymentRecord record);
+    Task ClearAsync();
 }
 
 public interface IPosActions
 {
     Task ExecuteAsync(PosTarget target, PosAction action, CancellationToken ct);
+    Task<bool> IsTargetWindowActiveAsync(PosTarget target, CancellationToken ct);
 }
 
 public interface IAudit

@@ -1,5 +1,3 @@
-using ALDADOR.Core.Results;
-
 namespace ALDADOR.Infrastructure;
 
 public sealed record LicenseDecision(string Status, string Reason, long IssuedAt);
