@@ -1,0 +1,23 @@
+namespace ALDADOR.Core;
+
+/// <summary>
+/// Confirms an OCR amount once the same amount was seen three times in a row, each at or above
+/// the minimum confidence, the first at most two seconds before the third. No amount, a lower
+/// confidence or another amount starts over.
+/// </summary>
+public sealed class AmountStability
+{
+    private static readonly TimeSpan Window = TimeSpan.FromSeconds(2);
+    private readonly Queue<DateTimeOffset> sightings = new();
+    private long? amount;
+
+    public bool Observe(long? cents, float confidence, float minimumConfidence, DateTimeOffset at)
+    {
+        if (cents is null || !(confidence >= minimumConfidence) || cents != amount) sightings.Clear();
+        amount = cents is not null && confidence >= minimumConfidence ? cents : null;
+        if (amount is null) return false;
+        sightings.Enqueue(at);
+        while (at - sightings.Peek() > Window) sightings.Dequeue();
+        return sightings.Count >= 3;
+    }
+}
