@@ -836,7 +836,7 @@ public partial class MainWindow : Window
                 Capture(payment, "aldador-payment-success.png");
                 payment.IsVisibleChanged -= visibleChanged;
                 if (hiddenDuringTransition) throw new InvalidOperationException("Erfolgsübergang blendet Fenster aus.");
-                if (session.Payments.Current?.State is not PaymentState.Dispensed) throw new InvalidOperationException("Demo-Abschluss fehlgeschlagen.");
+                if (session.Payments.Current?.State is not PaymentState.Dispensing) throw new InvalidOperationException("Demo-Abschluss fehlgeschlagen.");
                 if (!payment.IsSuccessPresentation) throw new InvalidOperationException("Grüne Erfolgsanzeige fehlt.");
                 // Expects the success close delay to end within 5.5 s.
                 await Task.Delay(5500);

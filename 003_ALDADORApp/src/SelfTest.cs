@@ -252,7 +252,7 @@ public static class SelfTest
             {
                 Connection=new ConnectionSettings("test.invalid",443,"user","T",false),
                 ActionsEnabled=true,
-                Actions=new[]{new PosAction(ActionKind.Cash,0,0,0)}
+                Actions=new[]{new PosAction(ActionKind.Click,0,0,0)}
             };
             new WindowsSettings(modeTest).Save(configured,"");
             using(var restricted=new AppSession(modeTest))
@@ -275,11 +275,11 @@ public static class SelfTest
             }
             var recoveryTest=Path.Combine(data,"license-recovery-test");
             new WindowsSettings(recoveryTest).Save(configured,"");
-            // An Authorized payment on the real connection is journaled. After the licence is
+            // A payment accepting cash on the real connection is journaled. After the licence is
             // deleted, the session must stay on the configured connection and device, not
             // DemoBriraRix.
             new FileJournal(Path.Combine(recoveryTest,"journal")).Save(new PaymentRecord{
-                AmountCents=500,OperationId="42",Connection=configured.Connection,State=PaymentState.Authorized});
+                AmountCents=500,OperationId="42",Connection=configured.Connection,State=PaymentState.AcceptingCash});
             using(var recovery=new AppSession(recoveryTest))
             {
                 recovery.DeleteLicense();

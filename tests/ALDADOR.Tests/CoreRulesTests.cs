@@ -99,3 +99,27 @@ public class CoreRulesTests
         Assert.Throws<ArgumentOutOfRangeException>(() => ScreenActionCoordinates.Normalize(0, 0, 0));
     }
 }
+
+public class ScreenReadingTests
+{
+    [Fact]
+    public void Zones_match_when_close_to_the_reference()
+    {
+        var ramp = Enumerable.Range(0, 1152).Select(i => (byte)(i % 256)).ToArray();
+        Assert.True(ScreenReading.Matches(ramp, ramp.Select(b => (byte)Math.Min(255, b + 10)).ToArray()));
+        Assert.True(ScreenReading.Matches(new byte[1152], new byte[1152]));
+        Assert.False(ScreenReading.Matches(ramp, ramp.Select(b => (byte)(255 - b)).ToArray()));
+        Assert.False(ScreenReading.Matches(ramp, new byte[1]));
+    }
+
+    [Fact]
+    public void Vote_takes_only_an_amount_no_variant_contradicts()
+    {
+        Assert.Equal(("12,50 €", 1250L, 1f), ScreenReading.Vote(["12,50 €", "12,50€", "EUR 12,50"], 100_000));
+        var (_, cents, confidence) = ScreenReading.Vote(["", "5,00 €", "5,00"], 100_000);
+        Assert.Equal((500L, 2 / 3f), (cents, confidence));
+        Assert.Null(ScreenReading.Vote(["5,00 €", "-5,00 €", "5,00 €"], 100_000).Cents);
+        Assert.Null(ScreenReading.Vote(["12,50 €", "12,58 €", "12,50 €"], 100_000).Cents);
+        Assert.Equal((null, 0f), (ScreenReading.Vote(["", "", ""], 100_000).Cents, ScreenReading.Vote(["", "", ""], 100_000).Confidence));
+    }
+}
