@@ -40,7 +40,7 @@ public sealed class AppUpdateDownload : IDisposable
                     throw new InvalidDataException("Updateprüfung fehlgeschlagen (Größe oder SHA256). Bitte erneut versuchen.");
                 await target.FlushAsync(timeout.Token).ConfigureAwait(false);
             }
-            File.Move(partial,destination);return destination;
+            File.Move(partial,destination,true);return destination;
         }
         finally{if(File.Exists(partial))File.Delete(partial);}
     }
