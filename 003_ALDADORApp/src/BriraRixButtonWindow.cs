@@ -24,6 +24,7 @@ public sealed class BriraRixButtonWindow : Window
     public BriraRixButtonWindow(Action pay)
     {
         Title = "BriraRix";
+        (Width, Height) = (DefaultWidth, DefaultHeight);
         WindowStyle = WindowStyle.None;
         AllowsTransparency = true;
         Background = Brushes.Transparent;
