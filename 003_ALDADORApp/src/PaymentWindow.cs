@@ -30,7 +30,7 @@ public sealed class PaymentWindow : Window
     private readonly TextBlock details = new() { FontSize = 15, Margin = new Thickness(0, 8, 0, 8), HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
     private readonly TextBlock state = new() { FontSize = 15, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
     private readonly TextBlock message = new() { TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 10) };
-    private readonly Border frame = new() { CornerRadius = new CornerRadius(8), Padding = new Thickness(16), BorderThickness = new Thickness(2) };
+    private readonly Border frame = new() { CornerRadius = new CornerRadius(8), Padding = new Thickness(16), BorderThickness = new Thickness(2), BorderBrush = new SolidColorBrush(Color.FromRgb(53, 73, 99)) };
     private readonly Button cancel = new() { Content = "Abbrechen", Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(4) };
     private readonly StackPanel demoButtons = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
     private readonly StackPanel operatorPanel = new();
@@ -57,14 +57,14 @@ public sealed class PaymentWindow : Window
         Topmost = true;
         ShowInTaskbar = false;
         Foreground = Brushes.White;
-        Button Action(string text, Func<Task> run) { var button = new Button { Content = text, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(4) }; button.Click += async (_, _) => await Safely(run); return button; }
+        Button Command(string text, Func<Task> run) { var button = new Button { Content = text, Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(4) }; button.Click += async (_, _) => await Safely(run); return button; }
         cancel.Click += async (_, _) => await Safely(RequestCancel);
         resolveDemo.Click += async (_, _) => await Safely(() => session.Payments.ResolveDemoFaultAsync());
-        demoButtons.Children.Add(Action("5,00 € einwerfen", () => InsertDemoAsync(500)));
-        demoButtons.Children.Add(Action("Restbetrag einwerfen", () => InsertDemoAsync()));
+        demoButtons.Children.Add(Command("5,00 € einwerfen", () => InsertDemoAsync(500)));
+        demoButtons.Children.Add(Command("Restbetrag einwerfen", () => InsertDemoAsync()));
         var operatorButtons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Center };
-        operatorButtons.Children.Add(Action("Erneut abgleichen", () => session.Payments.RecoverAsync()));
-        operatorButtons.Children.Add(Action("Archivieren", () => session.Payments.ArchiveAsync(manuallyChecked.IsChecked == true, shown?.LocalId)));
+        operatorButtons.Children.Add(Command("Erneut abgleichen", () => session.Payments.RecoverAsync()));
+        operatorButtons.Children.Add(Command("Archivieren", () => session.Payments.ArchiveAsync(manuallyChecked.IsChecked == true, shown?.LocalId)));
         operatorButtons.Children.Add(resolveDemo);
         operatorPanel.Children.Add(manuallyChecked);
         operatorPanel.Children.Add(operatorButtons);
@@ -212,7 +212,6 @@ public sealed class PaymentWindow : Window
         var success = finished || record.State is PaymentState.Dispensing or PaymentState.Paid or PaymentState.ActionsRunning;
         var refunded = record.State == PaymentState.Cancelled;
         frame.Background = new SolidColorBrush(success ? Color.FromRgb(22, 110, 60) : refunded ? Color.FromRgb(190, 110, 20) : record.State is PaymentState.NeedsAttention or PaymentState.ActionsUncertain or PaymentState.OutcomeUnknown or PaymentState.Failed ? Color.FromRgb(140, 35, 45) : Color.FromRgb(20, 31, 49));
-        frame.BorderBrush = new SolidColorBrush(Color.FromRgb(53, 73, 99));
         if (passthrough && (finished || !success)) SetActionPassthrough(false);
         if (success && !IsSuccessPresentation)
         {
