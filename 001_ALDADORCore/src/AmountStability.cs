@@ -13,9 +13,10 @@ public sealed class AmountStability
 
     public bool Observe(long? cents, float confidence, float minimumConfidence, DateTimeOffset at)
     {
-        if (cents is null || !(confidence >= minimumConfidence) || cents != amount) sightings.Clear();
-        amount = cents is not null && confidence >= minimumConfidence ? cents : null;
-        if (amount is null) return false;
+        var sighted = cents is not null && confidence >= minimumConfidence;
+        if (!sighted || cents != amount) sightings.Clear();
+        amount = sighted ? cents : null;
+        if (!sighted) return false;
         sightings.Enqueue(at);
         while (at - sightings.Peek() > Window) sightings.Dequeue();
         return sightings.Count >= 3;

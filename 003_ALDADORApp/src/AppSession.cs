@@ -287,8 +287,7 @@ public sealed class AppSession : IDisposable
 
     private static byte[] CapturePng(PixelRegion region)
     {
-        using var bitmap = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
-        using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(region.X, region.Y, 0, 0, new Size(region.Width, region.Height));
+        using var bitmap = VisualValidation.Capture(region);
         using var png = new MemoryStream();
         bitmap.Save(png, ImageFormat.Png);
         return png.ToArray();

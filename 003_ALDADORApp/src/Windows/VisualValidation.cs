@@ -14,10 +14,19 @@ public static class VisualValidation
 
     public static bool Matches(byte[] current, byte[] reference) => ScreenReading.Matches(current, reference);
 
+    /// <summary>
+    /// The screen pixels of the region, in physical pixels.
+    /// </summary>
+    public static Bitmap Capture(PixelRegion region)
+    {
+        var screen = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
+        using (var graphics = Graphics.FromImage(screen)) graphics.CopyFromScreen(region.X, region.Y, 0, 0, new Size(region.Width, region.Height));
+        return screen;
+    }
+
     public static byte[] CaptureScreen(PixelRegion region)
     {
-        using var screen = new Bitmap(region.Width, region.Height, PixelFormat.Format32bppArgb);
-        using (var graphics = Graphics.FromImage(screen)) graphics.CopyFromScreen(region.X, region.Y, 0, 0, new Size(region.Width, region.Height));
+        using var screen = Capture(region);
         using var small = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
         using (var graphics = Graphics.FromImage(small))
         {
