@@ -138,6 +138,7 @@ public sealed class PaymentCoordinator
                 else if (!Current.CancelIntent)
                 {
                     // Create only once.
+                    if (!Current.Connection.Demo && authorizeStart != null && !authorizeStart()) throw new InvalidOperationException("Keine gültige Lizenz. Nur Demo-Modus verfügbar.");
                     var snap = await device.AskAsync(await device.StartAsync(Current.AmountCents, Current.LocalId, ct), ct);
                     // An error, or status "P", on creation is rejected on the device immediately.
                     if (snap.WithError || snap.State == "P") await device.CancelAsync(snap.OperationId, ct);

@@ -6,11 +6,14 @@ namespace ALDADOR.Infrastructure;
 /// The built-in cash machine simulator of demo mode. Operations keep their own amounts in cents:
 /// inserted cash counts into TotalIn; once the total is covered the machine dispenses for one more
 /// query and then finishes with the change in TotalOut. A cancel or a fault refund pays back all
-/// that was inserted.
+/// that was inserted. Given a file, it keeps its operations there across restarts, as a device
+/// does; Offline stays in memory.
 /// </summary>
 public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 {
     private const int UnknownOperation = 3, OperationFinished = 4;
+
+    private sealed record Stored(long NextId, List<Operation> Operations);
 
     private sealed class Operation(string id, string alias, long total)
     {
@@ -27,7 +30,14 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 
     private readonly object sync = new();
     private readonly List<Operation> operations = [];
+    private readonly string? file;
     private long nextId = 1000;
+
+    public DemoBriraRix(string? file = null)
+    {
+        this.file = file;
+        if (file is not null && AtomicJson.Load<Stored>(file) is { } stored) (nextId, operations) = (stored.NextId, stored.Operations);
+    }
 
     /// <summary>
     /// While set, every call fails as an unreachable device would.
@@ -43,6 +53,13 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
         }
     }
 
+    private T Change<T>(Func<T> call) => Use(() =>
+    {
+        var result = call();
+        if (file is not null) AtomicJson.Save(file, new Stored(nextId, operations));
+        return result;
+    });
+
     private Operation Find(string id) => operations.FirstOrDefault(o => o.Id == id) ?? throw new BriraRixException("DEMO: Vorgang unbekannt.", UnknownOperation);
 
     private Operation Executing() => operations.LastOrDefault(o => o.State == "E") ?? throw new InvalidOperationException("Demo zuerst starten.");
@@ -50,12 +67,12 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
     /// <summary>
     /// Inserts cash into the executing operation.
     /// </summary>
-    public void Insert(long cents) => Use(() => Executing().TotalIn += cents);
+    public void Insert(long cents) => Change(() => Executing().TotalIn += cents);
 
     /// <summary>
     /// Ends the executing operation with a device error: the change could not be paid.
     /// </summary>
-    public void FailChange() => Use(() =>
+    public void FailChange() => Change(() =>
     {
         var operation = Executing();
         operation.State = "F";
@@ -70,7 +87,7 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 
     public Task<string?> ExecutingAsync(CancellationToken ct) => Task.FromResult(Use(() => operations.LastOrDefault(o => o.State == "E")?.Id));
 
-    public Task<string> StartAsync(long cents, string alias, CancellationToken ct) => Task.FromResult(Use(() =>
+    public Task<string> StartAsync(long cents, string alias, CancellationToken ct) => Task.FromResult(Change(() =>
     {
         if (cents == 0 || cents == long.MinValue) throw new ArgumentOutOfRangeException(nameof(cents));
         var operation = new Operation((nextId++).ToString(System.Globalization.CultureInfo.InvariantCulture), alias, Math.Abs(cents));
@@ -82,7 +99,7 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 
     public Task AcknowledgeAsync(string id, CancellationToken ct) => Task.FromResult(Use(() => Find(id)));
 
-    public Task<DeviceSnapshot> AskAsync(string id, CancellationToken ct) => Task.FromResult(Use(() =>
+    public Task<DeviceSnapshot> AskAsync(string id, CancellationToken ct) => Task.FromResult(Change(() =>
     {
         var o = Find(id);
         if (o.State == "E" && o.TotalIn >= o.Total)
@@ -93,7 +110,7 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
         return new DeviceSnapshot(o.Id, o.State, o.Total, o.TotalIn, o.TotalOut, o.ChangeUnavailable, o.WithError, DateTimeOffset.UtcNow);
     }));
 
-    public Task CancelAsync(string id, CancellationToken ct) => Task.FromResult(Use(() =>
+    public Task CancelAsync(string id, CancellationToken ct) => Task.FromResult(Change(() =>
     {
         var operation = Find(id);
         if (operation.State == "F") throw new BriraRixException("DEMO: Vorgang bereits abgeschlossen.", OperationFinished);
@@ -106,7 +123,7 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 
     public Task<string?> FindByAliasAsync(PaymentRecord record, CancellationToken ct) => Task.FromResult(Use(() => operations.SingleOrDefault(o => o.Alias == record.LocalId)?.Id));
 
-    public Task RefundFaultAsync(string operationId, CancellationToken ct) => Task.FromResult(Use(() =>
+    public Task RefundFaultAsync(string operationId, CancellationToken ct) => Task.FromResult(Change(() =>
     {
         var operation = Find(operationId);
         operation.TotalOut = -operation.TotalIn;

@@ -45,7 +45,7 @@ public sealed class AppSession : IDisposable
     public WindowsSettings Store { get; }
     public AppSettings ConfiguredSettings { get; private set; }
     public AppSettings Settings { get; private set; }
-    public IBriraRix Device { get; private set; } = new DemoBriraRix();
+    public IBriraRix Device { get; private set; } = null!;
     public PaymentCoordinator Payments { get; private set; } = null!;
     public PosTarget? Target { get; set; }
     public bool DetectionPaused { get; set; }
@@ -129,7 +129,7 @@ public sealed class AppSession : IDisposable
         (ConnectionSettings, string)? wanted = Settings.Connection.Demo ? null : (Settings.Connection, password);
         if (Payments is not null && (Payments.HasPending || Payments.IsStarting || wanted == deviceKey)) return;
         var previous = Device;
-        Device = wanted is null ? previous as DemoBriraRix ?? new DemoBriraRix() : new BriraRixClient(Settings.Connection, password);
+        Device = wanted is null ? previous as DemoBriraRix ?? new DemoBriraRix(Path.Combine(Folder, "demo-brirarix.json")) : new BriraRixClient(Settings.Connection, password);
         if (!ReferenceEquals(previous, Device)) (previous as IDisposable)?.Dispose();
         deviceKey = wanted;
         Payments = new PaymentCoordinator(Device, new FileJournal(Path.Combine(Folder, "journal")), audit, posActions, () => RealLicensed);

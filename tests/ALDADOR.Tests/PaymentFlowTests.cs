@@ -88,11 +88,12 @@ public sealed class PaymentFlowTests : IDisposable
     [Fact]
     public async Task A_restart_while_dispensing_is_uncertain_until_recovered()
     {
-        var before = Payments();
+        var simulator = new DemoBriraRix(folder["demo-brirarix.json"]);
+        var before = Payments(simulator);
         await before.StartAsync(1250, Demo, Till);
-        device.Insert(1250);
+        simulator.Insert(1250);
         await before.PollAsync();
-        var after = Payments();
+        var after = Payments(new DemoBriraRix(folder["demo-brirarix.json"]));
         Assert.Equal(PaymentState.ActionsUncertain, after.Current!.State);
         await after.RecoverAsync();
         Assert.Null(after.Current);
@@ -132,6 +133,10 @@ public sealed class PaymentFlowTests : IDisposable
         await payments.PollAsync();
         Assert.Null(payments.Current);
         Assert.Equal(Demo.Actions, actions.Done);
+        handler.Seen.Clear();
+        new FileJournal(folder["journal"]).Save(new PaymentRecord { Connection = real.Connection, AmountCents = 1250 });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => Payments(client, () => false).PollAsync());
+        Assert.DoesNotContain(handler.Seen, s => s.Uri.Query.Contains("operation=startOperation"));
     }
 
     [Fact]
