@@ -150,6 +150,8 @@ public sealed class AppSession : IDisposable
     public void Save(AppSettings settings, string password)
     {
         Store.Save(settings, password);
+        // The licence is bound to the serial number, so another device is unknown until it is read.
+        if (settings.Connection != ConfiguredSettings.Connection) (SerialNumber, DeviceAlias) = ("—", null);
         ConfiguredSettings = settings;
         this.password = password;
         SetAutoStart(settings.AutoStart);
@@ -226,7 +228,9 @@ public sealed class AppSession : IDisposable
     /// </summary>
     public void DeleteLicense()
     {
-        licenseStorage.Delete();
+        if (LicenseBusy) throw new InvalidOperationException("Lizenzprüfung läuft. Lizenz erst danach löschen.");
+        try { licenseStorage.Delete(); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { LicenseMessage = "Lizenz konnte nicht gelöscht werden: " + error.Message; throw; }
         License = NewLicense();
         LicenseMessage = "Keine Lizenz. Nur Demo-Modus verfügbar.";
         ApplyMode();
@@ -332,7 +336,7 @@ public sealed class AppSession : IDisposable
             {
                 if (Payments.HasPending && !Payments.IsStarting) await Payments.PollAsync(ct);
             }
-            catch (Exception error) when (error is BriraRixException or InvalidOperationException or IOException) { Changed(); }
+            catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested) { Changed(); }
             try
             {
                 if (DateTimeOffset.UtcNow >= nextConnection)
@@ -358,7 +362,7 @@ public sealed class AppSession : IDisposable
                     }
                 }
             }
-            catch (Exception error) when (error is HttpRequestException or InvalidDataException or JsonException or FormatException or IOException or InvalidOperationException or ArgumentException or TaskCanceledException && !ct.IsCancellationRequested)
+            catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 nextDiagnostics = nextUpdate = DateTimeOffset.UtcNow.AddMinutes(5);
             }
@@ -380,7 +384,7 @@ public sealed class AppSession : IDisposable
     {
         stop.Cancel();
         try { await loop; } catch (OperationCanceledException) { }
-        await Payments.StopAsync();
+        finally { await Payments.StopAsync(); }
     }
 
     public void Dispose()

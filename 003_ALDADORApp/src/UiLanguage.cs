@@ -71,6 +71,7 @@ public static class UiLanguage
         ["Wartet auf Einzahlung"] = "Waiting for cash", ["Geldausgabe"] = "Dispensing", ["Abbruch / Rückzahlung"] = "Cancel / refund", ["Klärung erforderlich"] = "Check required", ["Bezahlt"] = "Paid", ["Abgebrochen"] = "Cancelled",
         ["Fehlgeschlagen"] = "Failed", ["Erfolgreich"] = "Successful", ["Gestartet"] = "Started", ["Wird gestartet"] = "Starting", ["Start wird bestätigt"] = "Confirming start", ["Geräteabgleich erforderlich"] = "Device reconciliation required",
         ["Kassenabschluss läuft"] = "Till confirmation running", ["Bezahlt · Kassenabschluss prüfen"] = "Paid · check till confirmation",
+        ["Lizenzprüfung läuft. Lizenz erst danach löschen."] = "Licence check running. Delete the licence afterwards.",
     };
 
     /// <summary>
@@ -84,6 +85,7 @@ public static class UiLanguage
         ("Zahlungsabwicklung:", "Payment processing:"), ("Engine-Konfidenz", "engine confidence"), ("Kein Betrag", "No amount"), ("Eingezahlt:", "Inserted:"), ("Rückgeld:", "Change:"), ("Rückzahlung", "Refund"),
         ("Lizenz aktiv für BriraRix", "Licence active for BriraRix"), ("Lizenz abgelehnt:", "Licence refused:"), ("Gespeicherte Lizenz ungültig:", "Stored licence invalid:"), ("Verbindung erfolgreich · Seriennummer", "Connection successful · serial number"),
         ("Neue Version verfügbar:", "New version available:"), ("Diagnosepaket gespeichert:", "Diagnostics package saved:"), ("nicht lesbare Dateien.", "unreadable files."), ("WebView2 nicht verfügbar:", "WebView2 not available:"),
+        ("Lizenz konnte nicht gelöscht werden:", "The licence could not be deleted:"),
     }.OrderByDescending(f => f.Item1.Length).ToArray();
 
     /// <summary>
