@@ -41,7 +41,7 @@ public sealed class AboutView : StackPanel
     {
         IsEnabled = false;
         try { await action(); }
-        catch (Exception error) when (error is IOException or InvalidDataException or HttpRequestException or FormatException or TaskCanceledException or UnauthorizedAccessException or System.Text.Json.JsonException or DiagnosticPackageTooLargeException)
+        catch (Exception error) when (error is IOException or InvalidDataException or HttpRequestException or FormatException or TaskCanceledException or UnauthorizedAccessException or System.Text.Json.JsonException or DiagnosticPackageTooLargeException or System.Collections.Generic.KeyNotFoundException or InvalidOperationException)
         {
             status.Text = error is HttpRequestException or TaskCanceledException ? "Updateserver nicht erreichbar." : error.Message;
         }

@@ -386,7 +386,7 @@ public partial class MainWindow : Window
     {
         var dialog = new SaveFileDialog { Filter = "ALDADOR-Einstellungen (*.json)|*.json", FileName = "ALDADOR-Einstellungen.json" };
         // The export bundles the current settings with the stored payment window position.
-        if (dialog.ShowDialog(this) == true) SettingsTransfer.Export(dialog.FileName, session.Settings, AtomicJson.Load<PixelRegion>(Path.Combine(session.Folder, "payment-position.json")));
+        if (dialog.ShowDialog(this) == true) SettingsTransfer.Export(dialog.FileName, session.ConfiguredSettings, AtomicJson.Load<PixelRegion>(Path.Combine(session.Folder, "payment-position.json")));
         return Task.CompletedTask;
     });
     private async void ImportSettings(object sender, RoutedEventArgs e) => await Run(() =>
@@ -730,10 +730,10 @@ public partial class MainWindow : Window
                 LanguageInput.SelectedValue = "de-DE";
                 UiLanguage.Apply(this);
                 Tabs.SelectedIndex = 0;
-                if (!session.Settings.Connection.Demo) throw new InvalidOperationException("Vorschau nur im isolierten Demo-Modus.");
+                if (!session.ConfiguredSettings.Connection.Demo) throw new InvalidOperationException("Vorschau nur im isolierten Demo-Modus.");
                 var topLeft = PointToScreen(new Point(50, 140));
                 var button = new PixelRegion((int)topLeft.X, (int)topLeft.Y, 80, 30);
-                var settings = session.Settings;
+                var settings = session.ConfiguredSettings;
                 var reference = VisualValidation.CaptureScreen(button);
                 session.Save(settings with { ScreenValidationRegion = button, ValidationReference = reference }, "");
                 session.Target = null;

@@ -76,7 +76,7 @@ public sealed class PaymentWindow : Window
         var content = new StackPanel();
         content.Children.Add(new TextBlock { Text = "BriraRix · Zahlung", Opacity = .7, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) });
         foreach (var part in new UIElement[] { amount, details, state, message, demoButtons, operatorPanel, buttons }) content.Children.Add(part);
-        frame.Child = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        frame.Child = new ScrollViewer { Content = content, Focusable = false, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Content = frame;
         MouseLeftButtonDown += (_, e) => { if (e.ButtonState == MouseButtonState.Pressed) { DragMove(); SavePosition(); } };
         closeTimer.Tick += async (_, _) => await TimerElapsed();
