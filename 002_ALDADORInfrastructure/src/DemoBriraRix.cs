@@ -53,10 +53,12 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
         }
     }
 
+    private void Save() { if (file is not null) AtomicJson.Save(file, new Stored(nextId, operations)); }
+
     private T Change<T>(Func<T> call) => Use(() =>
     {
         var result = call();
-        if (file is not null) AtomicJson.Save(file, new Stored(nextId, operations));
+        Save();
         return result;
     });
 
@@ -99,13 +101,15 @@ public sealed class DemoBriraRix : IBriraRix, IDemoFaultRecovery
 
     public Task AcknowledgeAsync(string id, CancellationToken ct) => Task.FromResult(Use(() => Find(id)));
 
-    public Task<DeviceSnapshot> AskAsync(string id, CancellationToken ct) => Task.FromResult(Change(() =>
+    public Task<DeviceSnapshot> AskAsync(string id, CancellationToken ct) => Task.FromResult(Use(() =>
     {
         var o = Find(id);
+        // Only a covered amount moves the operation on, so only then is the file written.
         if (o.State == "E" && o.TotalIn >= o.Total)
         {
             if (o.Dispensing) { o.State = "F"; o.TotalOut = o.Total - o.TotalIn; }
             o.Dispensing = true;
+            Save();
         }
         return new DeviceSnapshot(o.Id, o.State, o.Total, o.TotalIn, o.TotalOut, o.ChangeUnavailable, o.WithError, DateTimeOffset.UtcNow);
     }));
