@@ -1,6 +1,9 @@
 using ALDADOR.Core;
 using System.Net.Http;
+using System.Net.Security;
 using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 namespace ALDADOR.Infrastructure;
@@ -8,15 +11,23 @@ namespace ALDADOR.Infrastructure;
 public sealed class BriraRixClient:IBriraRix,IDisposable
 {
     private readonly HttpClient http;private readonly ConnectionSettings settings;private readonly string password;
-    public BriraRixClient(ConnectionSettings settings,string password,HttpMessageHandler? testHandler=null)
+    public BriraRixClient(ConnectionSettings settings,string password,HttpMessageHandler? testHandler=null,string? certificateFile=null)
     {new ALDADOR.Core.AppSettings{Connection=settings with{Demo=false}}.Validate();
         this.settings=settings;this.password=password;
         HttpMessageHandler selected=testHandler??new SocketsHttpHandler
         {AllowAutoRedirect=false,UseCookies=false,ConnectTimeout=TimeSpan.FromSeconds(4),
          ActivityHeadersPropagator=null,
-         SslOptions=settings.TrustBriraRixCertificate?new(){RemoteCertificateValidationCallback=(_,certificate,_,_)=>certificate is not null}:new()};
+         SslOptions=settings.TrustBriraRixCertificate?new(){RemoteCertificateValidationCallback=(_,certificate,_,errors)=>errors==SslPolicyErrors.None||certificate is not null&&certificateFile is not null&&Trusted(certificateFile,settings,certificate)}:new()};
         http=new HttpClient(selected);http.Timeout=TimeSpan.FromSeconds(8);http.MaxResponseContentBufferSize=1_048_576;
     }
+    /// <summary>
+    /// The trusted BriraRix certificate: the first one a host presents is kept in the file, and later
+    /// connections to that host accept only that certificate.
+    /// </summary>
+    public static bool Trusted(string file,ConnectionSettings settings,X509Certificate certificate)
+    {var host=$"{settings.Host}:{settings.Port} ";var pin=host+certificate.GetCertHashString(HashAlgorithmName.SHA256);
+        var kept=File.Exists(file)?File.ReadLines(file).FirstOrDefault(line=>line.StartsWith(host,StringComparison.Ordinal)):null;
+        if(kept is null)File.AppendAllLines(file,[pin]);return kept is null||kept==pin;}
     private async Task<JsonDocument> Send(string operation,CancellationToken ct,params (string,string)[] extra)
     {var fields=new List<(string,string)>{("operation",operation),("name",settings.User),("password",password)};fields.AddRange(extra);
         var builder=new UriBuilder(Uri.UriSchemeHttps,settings.Host,settings.Port,"/Brirarix3WS/index3.php");

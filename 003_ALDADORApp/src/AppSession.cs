@@ -42,6 +42,7 @@ public sealed class AppSession : IDisposable
     private (ConnectionSettings Connection, string Password)? deviceKey;
 
     public string Folder { get; }
+    public string CertificateFile => Path.Combine(Folder, "brirarix-certificates.txt");
     public WindowsSettings Store { get; }
     public AppSettings ConfiguredSettings { get; private set; }
     public AppSettings Settings { get; private set; }
@@ -129,7 +130,7 @@ public sealed class AppSession : IDisposable
         (ConnectionSettings, string)? wanted = Settings.Connection.Demo ? null : (Settings.Connection, password);
         if (Payments is not null && (Payments.HasPending || Payments.IsStarting || wanted == deviceKey)) return;
         var previous = Device;
-        Device = wanted is null ? previous as DemoBriraRix ?? new DemoBriraRix(Path.Combine(Folder, "demo-brirarix.json")) : new BriraRixClient(Settings.Connection, password);
+        Device = wanted is null ? previous as DemoBriraRix ?? new DemoBriraRix(Path.Combine(Folder, "demo-brirarix.json")) : new BriraRixClient(Settings.Connection, password, certificateFile: CertificateFile);
         if (!ReferenceEquals(previous, Device)) (previous as IDisposable)?.Dispose();
         deviceKey = wanted;
         Payments = new PaymentCoordinator(Device, new FileJournal(Path.Combine(Folder, "journal")), audit, posActions, () => RealLicensed);
@@ -150,8 +151,9 @@ public sealed class AppSession : IDisposable
     public void Save(AppSettings settings, string password)
     {
         Store.Save(settings, password);
-        // The licence is bound to the serial number, so another device is unknown until it is read.
-        if (settings.Connection != ConfiguredSettings.Connection) (SerialNumber, DeviceAlias) = ("—", null);
+        // The licence is bound to the serial number, so another device is unknown until it is read;
+        // its certificate is trusted anew.
+        if (settings.Connection != ConfiguredSettings.Connection) { (SerialNumber, DeviceAlias) = ("—", null); File.Delete(CertificateFile); }
         ConfiguredSettings = settings;
         this.password = password;
         SetAutoStart(settings.AutoStart);
@@ -197,7 +199,7 @@ public sealed class AppSession : IDisposable
             var licenseKey = LicenseKeyFormat.Normalize(key ?? License.Cache?.Key ?? "");
             if (licenseKey.Length == 0) { LicenseMessage = "Kein Lizenzschlüssel gespeichert."; return; }
             if (ConfiguredSettings.Connection.Demo) { LicenseMessage = "Für die Lizenz zuerst die BriraRix-Verbindung einrichten (Seriennummer)."; return; }
-            using (var client = new BriraRixClient(ConfiguredSettings.Connection, password)) (SerialNumber, DeviceAlias) = await client.IdentityAsync(stop.Token);
+            using (var client = new BriraRixClient(ConfiguredSettings.Connection, password, certificateFile: CertificateFile)) (SerialNumber, DeviceAlias) = await client.IdentityAsync(stop.Token);
             var request = LicenseRequestFor(licenseKey, SerialNumber);
             var token = key is null ? await licenseClient.CheckAsync(request, stop.Token) : await licenseClient.ActivateAsync(request, stop.Token);
             LicenseChecked = DateTimeOffset.Now.ToString("dd.MM.yyyy HH:mm");
@@ -264,7 +266,7 @@ public sealed class AppSession : IDisposable
         if (device is not BriraRixClient && License.Cache is not null && !ConfiguredSettings.Connection.Demo)
             try
             {
-                using var configured = new BriraRixClient(ConfiguredSettings.Connection, password);
+                using var configured = new BriraRixClient(ConfiguredSettings.Connection, password, certificateFile: CertificateFile);
                 (SerialNumber, DeviceAlias) = await configured.IdentityAsync(stop.Token);
             }
             catch (BriraRixException error) { ConnectionFailure = error.Message; }
@@ -280,7 +282,7 @@ public sealed class AppSession : IDisposable
         if (ConfiguredSettings.Connection.Demo) return "Demo-Modus: Simulator, keine Verbindung nötig.";
         try
         {
-            using var client = new BriraRixClient(ConfiguredSettings.Connection, password);
+            using var client = new BriraRixClient(ConfiguredSettings.Connection, password, certificateFile: CertificateFile);
             await client.TestAsync(stop.Token);
             (SerialNumber, DeviceAlias) = await client.IdentityAsync(stop.Token);
             ApplyMode();

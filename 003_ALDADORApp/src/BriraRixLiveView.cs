@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using ALDADOR.Infrastructure;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -72,7 +73,7 @@ public sealed class BriraRixLiveView : ContentControl, IDisposable
                 await browser.EnsureCoreWebView2Async(environment);
                 browser.CoreWebView2.NavigationCompleted += (_, e) => IsLiveReady = e.IsSuccess;
                 browser.CoreWebView2.ServerCertificateErrorDetected += (_, e) =>
-                    e.Action = session.Settings.Connection.TrustBriraRixCertificate ? CoreWebView2ServerCertificateErrorAction.AlwaysAllow : CoreWebView2ServerCertificateErrorAction.Cancel;
+                    e.Action = session.Settings.Connection is { TrustBriraRixCertificate: true } connection && BriraRixClient.Trusted(session.CertificateFile, connection, e.ServerCertificate.ToX509Certificate2()) ? CoreWebView2ServerCertificateErrorAction.AlwaysAllow : CoreWebView2ServerCertificateErrorAction.Cancel;
             }
             address = wanted;
             IsLiveReady = false;

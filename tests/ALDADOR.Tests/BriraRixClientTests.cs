@@ -1,4 +1,9 @@
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using ALDADOR.Core;
 using ALDADOR.Infrastructure;
 
@@ -53,5 +58,43 @@ public class BriraRixClientTests
         Assert.Null((await Assert.ThrowsAsync<BriraRixException>(() => down.StartAsync(100, "a", default))).Code);
         using var http = new BriraRixClient(Connection, "pw", new Handler(_ => new HttpResponseMessage(HttpStatusCode.InternalServerError)));
         Assert.Null((await Assert.ThrowsAsync<BriraRixException>(() => http.TestAsync(default))).Code);
+    }
+
+    [Fact]
+    public async Task The_first_trusted_certificate_is_kept_and_another_one_is_refused()
+    {
+        using var folder = new TempFolder();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var connection = new ConnectionSettings("localhost", ((IPEndPoint)listener.LocalEndpoint).Port, "user", "T1", false);
+        async Task<Exception?> TestWith(X509Certificate2 certificate)
+        {
+            var served = Task.Run(async () =>
+            {
+                using var tcp = await listener.AcceptTcpClientAsync();
+                using var tls = new SslStream(tcp.GetStream());
+                var request = new StringBuilder(); var buffer = new byte[1024]; var read = 1;
+                try
+                {
+                    // Under TLS 1.3 the client checks the certificate after the server's handshake and then closes.
+                    await tls.AuthenticateAsServerAsync(certificate);
+                    while (read > 0 && !request.ToString().Contains("\r\n\r\n")) request.Append(Encoding.ASCII.GetString(buffer, 0, read = await tls.ReadAsync(buffer)));
+                    var body = """{"code":1,"response":{"errorMessage":"none"}}""";
+                    await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+                }
+                catch (Exception) { }
+            });
+            using var client = new BriraRixClient(connection, "pw", certificateFile: folder["brirarix-certificates.txt"]);
+            var error = await Record.ExceptionAsync(() => client.TestAsync(default));
+            await served;
+            return error;
+        }
+        static X509Certificate2 SelfSigned() =>
+            new CertificateRequest("CN=localhost", ECDsa.Create(), HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var device = SelfSigned();
+        Assert.Null(await TestWith(device));
+        Assert.Null(await TestWith(device));
+        Assert.IsType<BriraRixException>(await TestWith(SelfSigned()));
+        listener.Stop();
     }
 }
