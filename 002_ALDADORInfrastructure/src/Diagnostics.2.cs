@@ -45,8 +45,8 @@ info.WriteLine($"ALDADOR-Diagnoseexport: {DateTimeOffset.Now:O}\n{payments.Count
 ALDADOR.Core.Compatibility.MoveFile(temporary,destination,true);}finally{if(File.Exists(temporary))File.Delete(temporary);}}
 /// <summary>
 /// Prefixing a leading =, +, -, @, tab or line break with an apostrophe keeps spreadsheets from
-/// treating a cell as a formula. The whole field is then quoted with inner quotes doubled, so
-/// semicolons and line breaks inside a message stay in one cell.
+/// treating a cell as a formula; a plain number such as -12,50 stays a number. The whole field is
+/// then quoted with inner quotes doubled, so semicolons and line breaks inside a message stay in one cell.
 /// </summary>
-private static string Csv(string value){if(value.Length>0&&"=+-@\t\r\n".Contains(value[0]))value="'"+value;return "\""+value.Replace("\"","\"\"")+"\"";}
+private static string Csv(string value){if(value.Length>0&&"=+-@\t\r\n".Contains(value[0])&&!decimal.TryParse(value,NumberStyles.AllowLeadingSign|NumberStyles.AllowDecimalPoint,CultureInfo.GetCultureInfo("de-DE"),out _))value="'"+value;return "\""+value.Replace("\"","\"\"")+"\"";}
 }

@@ -99,7 +99,7 @@ public sealed class DiagnosticPackageStore
 	public void Prune()
 	{if(!Directory.Exists(directory))return;
 		foreach(var stale in new DirectoryInfo(directory).GetFiles("*.building*"))
-		{var n=stale.Name;if(n.Length>49&&Guid.TryParseExact(n[..36],"D",out _)&&n[36..].StartsWith(".zip.building",StringComparison.Ordinal)&&stale.LastWriteTimeUtc<DateTime.UtcNow.AddDays(-1))stale.Delete();}
+		{var n=stale.Name;if(n.Length>=49&&Guid.TryParseExact(n[..36],"D",out _)&&n[36..].StartsWith(".zip.building",StringComparison.Ordinal)&&stale.LastWriteTimeUtc<DateTime.UtcNow.AddDays(-1))stale.Delete();}
 		// Keeps at most the two newest GUID-named packages, and removes even those once a day old.
 		var files=new DirectoryInfo(directory).GetFiles("*.zip").Where(f=>Guid.TryParseExact(Path.GetFileNameWithoutExtension(f.Name),"D",out _)).OrderByDescending(f=>f.LastWriteTimeUtc).ToArray();for(var i=0;i<files.Length;i++)if(i>=2||files[i].LastWriteTimeUtc<DateTime.UtcNow.AddDays(-1))files[i].Delete();}
 }

@@ -53,7 +53,7 @@ public class DiagnosticsTests
             zip.Entries.Select(e => e.FullName.Split('/')[0] == "ocr-failures" ? "ocr-failures" : e.FullName).Order(StringComparer.Ordinal));
         var csv = Text(zip, "zahlungen.csv").Split('\n');
         Assert.StartsWith("\uFEFFZeit;Betrag EUR;Status", csv[0]);
-        Assert.Contains("\"'-12,50\";\"Rückzahlung · Erfolgreich\";\"Demo\"", csv[2]);
+        Assert.Contains("\"-12,50\";\"Rückzahlung · Erfolgreich\";\"Demo\"", csv[2]);
         Assert.Contains("\"'=SUM(1)\"", csv[2]);
         Assert.Contains("no json", Text(zip, "logs/aldador.jsonl"));
     }
