@@ -109,6 +109,7 @@ public sealed class PaymentFlowTests : IDisposable
         await Assert.ThrowsAsync<BriraRixException>(() => payments.PollAsync());
         Assert.Equal(PaymentState.ActionsUncertain, payments.Current!.State);
         Assert.StartsWith("Geräteergebnis prüfen", payments.Current.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => payments.StartAsync(900, Demo));
     }
 
     [Fact]
