@@ -190,7 +190,7 @@ public partial class MainWindow : Window
         TerminalInput.Text = s.Connection.TerminalId;
         // Cents are shown as euros in German format, e.g. 150000 gives "1500,00" because F2 adds
         // no thousands separator.
-        MaximumInput.Text = ((decimal)s.MaximumCents / 100m).ToString("F2", CultureInfo.GetCultureInfo("de-DE"));
+        MaximumInput.Text = (s.MaximumCents / 100m).ToString("F2", CultureInfo.GetCultureInfo("de-DE"));
         ConfidenceInput.Text = s.MinimumConfidence.ToString("F2", CultureInfo.GetCultureInfo("de-DE"));
         // IdleInput is always shown checked, matching IdleOverlay always being saved as true.
         AutoStartInput.IsChecked = s.AutoStart; IdleInput.IsChecked = true; LoggingInput.IsChecked = s.Logging;
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
                 // later payments.
                 if (!session.Payments.HasPending) session.Target = target;
                 Footer.Text = $"Kassenfenster erkannt: {target.Title}{(changed ? " · Layout geändert: übrige Klickpositionen prüfen." : "")} · Einstellungen speichern.";
-                return (PosWindows.Point?)point;
+                return point;
             }
             finally
             {
@@ -900,7 +900,7 @@ public partial class MainWindow : Window
         await session.RefreshLicenseAsync(LicenseKeyInput.Text);
         // The input is cleared only when the cached licence is the key that was typed, after
         // normalization.
-        if (session.RealLicensed && session.License.Cache?.Key == Infrastructure.LicenseKeyFormat.Normalize(LicenseKeyInput.Text)) LicenseKeyInput.Clear();
+        if (session.RealLicensed && session.License.Cache?.Key == LicenseKeyFormat.Normalize(LicenseKeyInput.Text)) LicenseKeyInput.Clear();
     }
     private void UpdateSavedLicenseKey()
     {

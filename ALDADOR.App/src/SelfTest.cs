@@ -294,15 +294,15 @@ public static class SelfTest
                 var directory=args[fixture+1];
                 var request=JsonSerializer.Deserialize<LicenseRequest>(File.ReadAllText(Path.Combine(directory,"license-request.json")));
                 using var json=JsonDocument.Parse(File.ReadAllText(Path.Combine(directory,"license-response.json")));
-                var storageA=new LicenseStorage(data);
+                var storage=new LicenseStorage(data);
                 // Two calls on the same storage must return the same installation ID.
-                if(storageA.InstallationId()!=storageA.InstallationId()) throw new InvalidOperationException("Installation ID changed");
-                // storageA.Save is the persist callback. A rejected token must leave storage
+                if(storage.InstallationId()!=storage.InstallationId()) throw new InvalidOperationException("Installation ID changed");
+                // storage.Save is the persist callback. A rejected token must leave storage
                 // empty, so Load must return null.
-                var state=new LicenseState(request!.installationId,LicenseVerifier.Production(),storageA.Save);
+                var state=new LicenseState(request!.installationId,LicenseVerifier.Production(),storage.Save);
                 if(state.Accept(json.RootElement.GetProperty("token").GetString(),request) ||
                     state.RejectionReason!="unknown_license" || state.Allows(request.brirarixSerial) ||
-                    storageA.Load() is not null)
+                    storage.Load() is not null)
                     throw new InvalidOperationException("Rejected activation was stored");
                 lines.Add("PASS live server signature, request binding and rejected activation not stored");
             }

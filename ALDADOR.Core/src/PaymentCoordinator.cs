@@ -130,10 +130,9 @@ public sealed class PaymentCoordinator
             }
             if (Current.OperationId == null)
             {
-                string? found = null;
                 // Looks up by alias before creating anything, so a crash between device creation
                 // and Persist cannot produce a second operation.
-                found = await device.FindByAliasAsync(Current, ct);
+                var found = await device.FindByAliasAsync(Current, ct);
                 if (found != null) Persist(Current with { OperationId = found, State = PaymentState.OutcomeUnknown, Message = Message(PaymentState.Queued) });
                 else if (!Current.CancelIntent)
                 {
@@ -154,12 +153,11 @@ public sealed class PaymentCoordinator
                     return;
                 }
             }
-            var device2 = await device.AskAsync(Current.OperationId!, ct);
-            var state = PaymentRules.Classify(Current with { Snapshot = device2 }, device2);
-            var message = Message(state);
+            var snapshot = await device.AskAsync(Current.OperationId!, ct);
+            var state = PaymentRules.Classify(Current with { Snapshot = snapshot }, snapshot);
             // Imported is sticky. Once dispensing has been seen, it stays true.
-            Persist(Current with { Snapshot = device2, State = state, Imported = PaymentRules.DispenseStarted(device2, Current.AmountCents) || Current.Imported, Message = message });
-            if (device2.WithError && state is PaymentState.Failed or PaymentState.ActionsUncertain && PaymentRules.PosActionsAllowed(Current.State==PaymentState.Cancelled))
+            Persist(Current with { Snapshot = snapshot, State = state, Imported = PaymentRules.DispenseStarted(snapshot, Current.AmountCents) || Current.Imported, Message = Message(state) });
+            if (snapshot.WithError && state is PaymentState.Failed or PaymentState.ActionsUncertain && PaymentRules.PosActionsAllowed(Current.State==PaymentState.Cancelled))
                 try { await device.CancelAsync(Current.OperationId!, ct); }
                 catch (BriraRixException ex)
                 {
@@ -168,7 +166,7 @@ public sealed class PaymentCoordinator
                 }
             // The loop body runs at most once. It fires only when POS actions had already
             // completed, and it stops without sending more.
-            if (state is PaymentState.Cancelled or PaymentState.Failed or PaymentState.ActionsUncertain && PaymentRules.Confirmation(PaymentRules.Classify(Current, device2))==Confirmation.NeedsOperator && PaymentRules.PosActionsAllowed(Current.State==PaymentState.Cancelled))
+            if (state is PaymentState.Cancelled or PaymentState.Failed or PaymentState.ActionsUncertain && PaymentRules.Confirmation(PaymentRules.Classify(Current, snapshot))==Confirmation.NeedsOperator && PaymentRules.PosActionsAllowed(Current.State==PaymentState.Cancelled))
                 for (int n = 0; n < Current.ActionsCompleted; n++)
                 {
                     Persist(Current with { State = PaymentState.ActionsUncertain, Message = Message(PaymentState.ActionsUncertain) });

@@ -12,7 +12,7 @@ public sealed class BriraRixClient:IBriraRix,IDisposable
 {
     private readonly HttpClient http;private readonly ConnectionSettings settings;private readonly string password;
     public BriraRixClient(ConnectionSettings settings,string password,HttpMessageHandler? testHandler=null,string? certificateFile=null)
-    {new ALDADOR.Core.AppSettings{Connection=settings with{Demo=false}}.Validate();
+    {new AppSettings{Connection=settings with{Demo=false}}.Validate();
         this.settings=settings;this.password=password;
         HttpMessageHandler selected=testHandler??new SocketsHttpHandler
         {AllowAutoRedirect=false,UseCookies=false,ConnectTimeout=TimeSpan.FromSeconds(4),

@@ -111,7 +111,7 @@ public sealed class RemoteUpdateClient : IDisposable
 		var primary = handler ?? new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,SslProtocols=SslProtocols.Tls12};
 		// The update client keeps the default 15-second client timeout in addition to the per-call
 		// linked token.
-		http=new(primary){BaseAddress=new("https://license.service.example/"),Timeout=TimeSpan.FromSeconds(15)};
+		http=new(primary){BaseAddress=new(RemoteDiagnosticsClient.Origin),Timeout=TimeSpan.FromSeconds(15)};
 	}
 	public static RemoteUpdatePoll ParsePoll(string text)
 	{
@@ -125,7 +125,7 @@ public sealed class RemoteUpdateClient : IDisposable
 		var release=AppUpdates.Parse(JsonSerializer.Serialize(new{version,url,size,sha256=hash}),false);
 		// Only active statuses are accepted from a poll; a job already succeeded or failed is
 		// treated as invalid data.
-		if(id==Guid.Empty||status is not ("requested" or "downloading" or "installing")||expires<=DateTimeOffset.UtcNow||expires>DateTimeOffset.UtcNow.AddDays(2)||release.Size>512L*1024*1024)throw new InvalidDataException("Invalid update job");
+		if(id==Guid.Empty||status is not ("requested" or "downloading" or "installing")||expires<=DateTimeOffset.UtcNow||expires>DateTimeOffset.UtcNow.AddDays(2)||release.Size>AppUpdateDownload.MaximumSize)throw new InvalidDataException("Invalid update job");
 		return new RemoteUpdatePoll(new RemoteUpdateJob(id,status!,expires,release),seconds);
 	}
 	/// <summary>
