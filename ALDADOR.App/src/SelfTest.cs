@@ -31,12 +31,12 @@ public static class SelfTest
         var lines=new List<string>();
         try
         {
-            var pixels=Enumerable.Range(0,48*24).Select(i=>(byte)(i%256)).ToArray();
+            var pixels=Enumerable.Range(0,VisualValidation.Width*VisualValidation.Height).Select(i=>(byte)(i%256)).ToArray();
             // An identical region must match and an inverted one must not. A uniform all-zero
             // region must match itself, and a size mismatch must not match.
             if(!VisualValidation.Matches(pixels,pixels) ||
                 VisualValidation.Matches(pixels,pixels.Select(b=>(byte)(255-b)).ToArray()) ||
-                !VisualValidation.Matches(new byte[48*24],new byte[48*24]) ||
+                !VisualValidation.Matches(new byte[VisualValidation.Width*VisualValidation.Height],new byte[VisualValidation.Width*VisualValidation.Height]) ||
                 VisualValidation.Matches(pixels,new byte[1]))
                 throw new InvalidOperationException("Visual validation comparison failed");
             lines.Add("PASS visual validation: textured and uniform references accepted; different and invalid-sized regions rejected");
